@@ -1,0 +1,7 @@
+namespace FlashObjects {
+	public enum CommStatus {
+		OK,
+		NoCable,
+		NoModule
+	}
+}

@@ -8,6 +8,7 @@ namespace WindowsFormApplication_N54_Patcher
     {
         public N54_Patcher()
         {
+            InitializeComponent();
         }
 
         /// <summary>
@@ -15,9 +16,6 @@ namespace WindowsFormApplication_N54_Patcher
         /// </summary>
         private void N54_Patcher_Load(object sender, EventArgs e)
         {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(true);
-            Application.Run(new N54_Patcher());
         }
         
     }

@@ -44,6 +44,7 @@ namespace BMWFlash {
 		[ImportingConstructor]
 		public MainViewModel(IWindowManager windowManager) {
 			_windowManager = windowManager;
+			_vehicleConnector = new DCAN();
 			SetStatusColor(Colors.White);
 
 			// Initial bar maximum; StartWatcherTask replaces it with Flash.ProgressMax once a read

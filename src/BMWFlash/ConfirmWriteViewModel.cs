@@ -93,7 +93,7 @@ namespace BMWFlash {
 		/// <summary>
 		/// False while any fatal warning is counted.
 		/// </summary>
-		public bool CanWirteECU() {
+		public bool CanWriteECU() {
 			if(_fatalWarningCount > 0)
 				return false;
 

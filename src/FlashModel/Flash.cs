@@ -23,11 +23,6 @@ namespace FlashModel {
 
 		private readonly IVehicleConnector _connector;
 
-		static Flash() {
-			ProgressMessages = new List<string>();
-			ErrorMessages = new List<string>();
-		}
-
 		public Flash(IVehicleConnector connector, ECUInfo ecuInfo) {
 			_connector = connector;
 			ECUInfo = ecuInfo;
@@ -41,8 +36,8 @@ namespace FlashModel {
 		public static int ProgressValue { get; private set; }
 		public static int ProgressMax { get; private set; }
 		public static string TopStatus { get; private set; }
-		public static List<string> ProgressMessages { get; private set; }
-		public static List<string> ErrorMessages { get; private set; }
+		public static List<string> ProgressMessages { get; } = new List<string>();
+		public static List<string> ErrorMessages { get; } = new List<string>();
 		public static bool CriticalError { get; private set; }
 
 		public CommStatus IdentifyECU() {

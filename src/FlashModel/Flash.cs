@@ -54,7 +54,7 @@ namespace FlashModel {
 			var vin = Request(0x22, 0xF1, 0x90);
 			var variantIndex = Request(0x22, 0xF1, 0x50);
 			var programStatus = Request(0x22, 0xF1, 0x51);
-			var ident = ReadMemory(SoftwareCodeAddress, 12);
+			var ident = ReadMemory(SoftwareCodeAddress, PartNumberAddress + 4 - SoftwareCodeAddress);
 
 			ECUInfo.ModulePresent = Request(0x3E, 0x00) != null;
 			ECUInfo.Protocol = _connector.Protocol;
@@ -62,7 +62,7 @@ namespace FlashModel {
 			ECUInfo.VariantIndex = variantIndex == null ? "" : variantIndex[3].ToString();
 			ECUInfo.ProgramStatus = programStatus == null ? "" : programStatus[3].ToString("X2");
 			ECUInfo.SoftwareCode = ident == null ? "" : Encoding.ASCII.GetString(ident, 0, 8);
-			ECUInfo.PartNumber = ident == null ? "" : BitConverter.ToString(ident, 8, 4).Replace("-", "");
+			ECUInfo.PartNumber = ident == null ? "" : BitConverter.ToString(ident, PartNumberAddress - SoftwareCodeAddress, 4).Replace("-", "");
 			ECUInfo.BatteryVoltage = string.Format("{0:0.0} V", GetECUVoltage());
 
 			return ECUInfo;
@@ -156,9 +156,10 @@ namespace FlashModel {
 					return Fail("Programming session refused");
 
 				ProgressMessages.Add("Erasing");
-				var size = end - start + 1;
-				if(Request(0x31, 0x01, 0xFF, 0x00, (byte)(start >> 24), (byte)(start >> 16), (byte)(start >> 8), (byte)start,
-						(byte)(size >> 24), (byte)(size >> 16), (byte)(size >> 8), (byte)size) == null)
+				var erase = new byte[] {0x31, 0x01, 0xFF, 0x00, 0, 0, 0, 0, 0, 0, 0, 0};
+				PutNumber(erase, 4, start, 4);
+				PutNumber(erase, 8, end - start + 1, 4);
+				if(Request(erase) == null)
 					return Fail("Erase refused");
 
 				ProgressMessages.Add("Writing");
@@ -167,7 +168,8 @@ namespace FlashModel {
 					var request = new byte[count + 8];
 					request[0] = 0x3D;
 					request[1] = 0x24;
-					PutAddress(request, 2, address, count);
+					PutNumber(request, 2, address, 4);
+					PutNumber(request, 6, count, 2);
 					Array.Copy(image, address, request, 8, count);
 
 					if(Request(request) == null)
@@ -221,18 +223,18 @@ namespace FlashModel {
 			var request = new byte[8];
 			request[0] = 0x23;
 			request[1] = 0x24;
-			PutAddress(request, 2, address, size);
+			PutNumber(request, 2, address, 4);
+			PutNumber(request, 6, size, 2);
 			var answer = Request(request);
 			return answer == null || answer.Length != size + 1 ? null : answer.Skip(1).ToArray();
 		}
 
-		static void PutAddress(byte[] request, int offset, int address, int size) {
-			request[offset] = (byte)(address >> 24);
-			request[offset + 1] = (byte)(address >> 16);
-			request[offset + 2] = (byte)(address >> 8);
-			request[offset + 3] = (byte)address;
-			request[offset + 4] = (byte)(size >> 8);
-			request[offset + 5] = (byte)size;
+		/// <summary>
+		/// Puts the number into count bytes of the request, high byte first.
+		/// </summary>
+		static void PutNumber(byte[] request, int offset, int number, int count) {
+			for(var i = 0; i < count; i++)
+				request[offset + i] = (byte)(number >> 8 * (count - 1 - i));
 		}
 
 		/// <summary>

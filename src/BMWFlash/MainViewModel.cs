@@ -56,14 +56,17 @@ namespace BMWFlash {
 		}
 
 		/// <summary>
-		/// Each call builds a fresh Flash and an empty ECUInfo. The info is filled only when
-		/// neither cable nor module is reported missing.
+		/// Each call made while no read or write runs builds a fresh Flash and an empty ECUInfo.
+		/// The info is filled only when neither cable nor module is reported missing.
 		/// </summary>
 		public void IdEcu() {
 			ProgressValue = 0;
 			Status1 = "";
 			Status2 = "";
 			SetStatusColor(Colors.White);
+
+			if(Flash.CommInProcess)
+				return;
 
 			EcuInfo = new ECUInfo();
 			_flash = new Flash(_vehicleConnector, _ecuInfo);
@@ -166,6 +169,9 @@ namespace BMWFlash {
 			ProgressValue = 0;
 			Status1 = "";
 			Status2 = "";
+
+			if(Flash.CommInProcess)
+				return;
 
 			if(EcuInfo == null) {
 				MessageBox.Show("You must first ID the ECU");

@@ -163,7 +163,7 @@ namespace BMWFlash {
 		}
 
 		/// <summary>
-		/// Only the first dropped file is used. An empty drop falls back to a file dialog.
+		/// Only the first dropped file is used. A drop without files falls back to a file dialog.
 		/// </summary>
 		public void WriteFlashDrop(DragEventArgs e) {
 			ProgressValue = 0;
@@ -180,7 +180,7 @@ namespace BMWFlash {
 
 			var files = (string[])e.Data.GetData(DataFormats.FileDrop);
 
-			if(files.Length < 1) {
+			if(files == null || files.Length < 1) {
 				var openFileDialog = new OpenFileDialog {
 					Filter = "Biaary files (*.bin, *.mod, *.org, *.map)|*.bin;*.mod;*.org;*.map"
 				};

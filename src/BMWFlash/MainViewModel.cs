@@ -268,8 +268,8 @@ namespace BMWFlash {
 					Status1 = "Failed to write ECU";
 				}
 
-				// Takes the ECU info the Flash instance holds after the write.
-				_ecuInfo = _flash.ECUInfo;
+				// Shows the ECU info the Flash instance holds after the write.
+				EcuInfo = _flash.ECUInfo;
 				ProgressValue = ProgressMax;
 			});
 		}

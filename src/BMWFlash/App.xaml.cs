@@ -1,14 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.Security.Principal;
-using System.Threading;
 using System.Windows;
 using BMWFlash.Properties;
-using NLog;
 using NLog.Config;
 using NLog.Layouts;
 using NLog.Targets;
-using NLog.Targets.Wrappers;
 using Application = System.Windows.Application;
 using Forms = System.Windows.Forms;
 
@@ -23,7 +20,6 @@ namespace BMWFlash {
 		}
 
 		void CheckAdmin() {
-			var domain = Thread.GetDomain();
 			// Without admin rights the app relaunches itself with the runas verb. This instance
 			// exits whether or not elevation was granted.
 			if(!new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator)) {
@@ -66,10 +62,6 @@ namespace BMWFlash {
 
 			fileTarget.ConcurrentWrites = true;
 			
-			var wrapper = new AsyncTargetWrapper();
-			wrapper.WrappedTarget = fileTarget;
-			wrapper.QueueLimit = 5000;
-			
 			SimpleConfigurator.ConfigureForTargetLogging(fileTarget);
 
 			// With LogComms off, all log output goes to a null target.
@@ -77,8 +69,6 @@ namespace BMWFlash {
 				SimpleConfigurator.ConfigureForTargetLogging(fileTarget); 
 			else
 				SimpleConfigurator.ConfigureForTargetLogging(nullTarget);
-
-			var logger = LogManager.GetCurrentClassLogger();
 		}
 	}
 }

@@ -155,7 +155,7 @@ namespace BMWFlash {
 			_windowManager.ShowDialog(confirmWriteViewModel);
 
 			// None starts no write.
-			if(Flash.WriteType == FlashObjects.FlashWriteType.None)
+			if(Flash.WriteType == FlashWriteType.None)
 				return;
 
 			StartWatcherTask();
@@ -196,7 +196,7 @@ namespace BMWFlash {
 			var confirmWriteViewModel = new ConfirmWriteViewModel(this, _flash, files[0]);
 			_windowManager.ShowDialog(confirmWriteViewModel);
 
-			if(Flash.WriteType == FlashObjects.FlashWriteType.None)
+			if(Flash.WriteType == FlashWriteType.None)
 				return;
 
 			StartWatcherTask();
